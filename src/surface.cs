@@ -101,7 +101,9 @@ static class Surface
             WS_CHILD | WS_VISIBLE | WS_CLIPCHILDREN | WS_CLIPSIBLINGS, 0, 0, 16, 16,
             new System.IntPtr(raw), System.IntPtr.Zero, GetModuleHandleW(null), System.IntPtr.Zero);
         if (host == System.IntPtr.Zero) {
-            Console.Error.WriteLine("containerul nu a putut fi creat: " + Marshal.GetLastWin32Error());
+            // Read before Console.Error is first used, since that use resets the stored last error.
+            int error = Marshal.GetLastWin32Error();
+            Console.Error.WriteLine("containerul nu a putut fi creat: " + error);
             return 1;
         }
         // Flushed at once, so the parent process can read the handle before any coordinates are
