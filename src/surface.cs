@@ -123,25 +123,25 @@ static class Surface
                 // A "glass <handle>" line only records the overlay handle. The overlay moves on
                 // the next "g x y w h" line.
                 if (parts.Length == 2 && parts[0] == "glass") {
-                    long raw2;
-                    if (long.TryParse(parts[1], out raw2)) glass = new System.IntPtr(raw2);
+                    long rawGlass;
+                    if (long.TryParse(parts[1], out rawGlass)) glass = new System.IntPtr(rawGlass);
                     continue;
                 }
                 if (parts.Length == 5 && parts[0] == "g") {
-                    int[] box = new int[4]; bool ok = true;
-                    for (int i = 0; i < 4; i++) ok &= int.TryParse(parts[i + 1], out box[i]);
-                    if (ok) { lock (gate) pendingGlass = box; PostThreadMessageW(owner, WM_PLACE, System.IntPtr.Zero, System.IntPtr.Zero); }
+                    int[] glassBox = new int[4]; bool glassOk = true;
+                    for (int i = 0; i < 4; i++) glassOk &= int.TryParse(parts[i + 1], out glassBox[i]);
+                    if (glassOk) { lock (gate) pendingGlass = glassBox; PostThreadMessageW(owner, WM_PLACE, System.IntPtr.Zero, System.IntPtr.Zero); }
                     continue;
                 }
                 // Any other line must be exactly "x y w h" separated by single spaces. Malformed
                 // lines are ignored without a reply.
                 if (parts.Length != 4) continue;
-                int[] boxat = new int[4]; bool ok2 = true;
-                for (int i = 0; i < 4; i++) ok2 &= int.TryParse(parts[i], out boxat[i]);
-                if (!ok2) continue;
+                int[] box = new int[4]; bool ok = true;
+                for (int i = 0; i < 4; i++) ok &= int.TryParse(parts[i], out box[i]);
+                if (!ok) continue;
                 // Only the newest box is kept, so a burst of lines collapses into one move. A
                 // later WM_PLACE then finds null and does nothing.
-                lock (gate) pending = boxat;
+                lock (gate) pending = box;
                 PostThreadMessageW(owner, WM_PLACE, System.IntPtr.Zero, System.IntPtr.Zero);
             }
             // End of input, meaning the parent closed the pipe, ends the message loop and destroys
@@ -158,9 +158,9 @@ static class Surface
             if (msg.hwnd == System.IntPtr.Zero && msg.message == WM_PLACE) {
                 // The overlay box is taken and cleared under the lock, so each box is applied at
                 // most once.
-                int[] gbox; lock (gate) { gbox = pendingGlass; pendingGlass = null; }
-                if (gbox != null && glass != System.IntPtr.Zero)
-                    SetWindowPos(glass, System.IntPtr.Zero, gbox[0], gbox[1], gbox[2], gbox[3],
+                int[] glassBox; lock (gate) { glassBox = pendingGlass; pendingGlass = null; }
+                if (glassBox != null && glass != System.IntPtr.Zero)
+                    SetWindowPos(glass, System.IntPtr.Zero, glassBox[0], glassBox[1], glassBox[2], glassBox[3],
                         SWP_NOZORDER | SWP_NOACTIVATE);
                 int[] box; lock (gate) { box = pending; pending = null; }
                 if (box != null) {
